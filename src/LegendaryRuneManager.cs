@@ -611,7 +611,7 @@ namespace Meltemex.EtchedRunes
             {
                 "Heimdall", "Ragnar", "Thor", "DvergerArsenal", "Loki", "Egil", "Elivagar",
                 "Fylgja", "Freyja", "Bolthorn", "Heidr", "Mimir", "Einherjar", "Ullr",
-                "Hel", "Huldra", "Surtr", "HelCourt", "Hrungnir", "Svalinn", "Jormungandr", "Gullveig",
+                "HelCourt", "Hel", "Huldra", "Surtr", "Hrungnir", "Svalinn", "Jormungandr", "Gullveig",
                 "GiantsBlood"
             };
             // Prefixes are tested in list order and the first case-insensitive match wins; an id
