@@ -405,7 +405,16 @@ namespace Meltemex.EtchedRunes
                 ",\"EffectType\":\"" + effectType + "\"}]" +
                 ",\"TypeNameOverride\":null,\"LegendaryID\":null,\"SetID\":null,\"IsUnidentified\":false,\"SocketCount\":0,\"Sockets\":[]}";
 
-            object ok = applyJson.Invoke(null, new object[] { item, json });
+            object ok;
+            try
+            {
+                ok = applyJson.Invoke(null, new object[] { item, json });
+            }
+            catch (Exception ex)
+            {
+                Logger.LogWarning("ApplyMagicItemJson failed for " + effectType + ": " + ex.Message);
+                return false;
+            }
             bool success = !(ok is bool) || (bool)ok;
             if (!success)
             {
