@@ -87,11 +87,11 @@ namespace Meltemex.EtchedRunes
             GameObject built = PrefabManager.Instance.GetPrefab(prefabName);
             if (built != null)
             {
-                ItemDrop id = built.GetComponent<ItemDrop>();
-                if (id != null && id.m_itemData != null)
+                ItemDrop drop = built.GetComponent<ItemDrop>();
+                if (drop != null && drop.m_itemData != null)
                 {
-                    id.m_itemData.m_dropPrefab = built;
-                    ApplyEtchedMagic(id.m_itemData, cfg);
+                    drop.m_itemData.m_dropPrefab = built;
+                    ApplyEtchedMagic(drop.m_itemData, cfg);
                 }
             }
         }
@@ -512,7 +512,7 @@ namespace Meltemex.EtchedRunes
         {
             Type ext = FindType("EpicLoot.ItemDataExtensions");
             Type magicItemType = FindType("EpicLoot.MagicItem");
-            Type effectType_ = FindType("EpicLoot.MagicItemEffect");
+            Type effectClrType = FindType("EpicLoot.MagicItemEffect");
             if (ext == null || magicItemType == null)
             {
                 return false;
@@ -547,7 +547,7 @@ namespace Meltemex.EtchedRunes
                 }
             }
 
-            EnsureEffectOnMagicItem(magicItem, effectType_, effectType, value);
+            EnsureEffectOnMagicItem(magicItem, effectClrType, effectType, value);
 
             if (setVal != null && IsNumericEffect(effectType))
             {

@@ -69,13 +69,13 @@ namespace Meltemex.EtchedRunes.Patches
         private static bool IsHaldor(Trader trader)
         {
             if (trader == null) return false;
-            string tn = trader.name ?? "";
+            string traderName = trader.name ?? "";
             // A name containing Haldor always passes; otherwise any name containing Trader passes
             // unless it also contains Hildir or BogWitch. E.g. Trader(Clone) qualifies.
-            if (tn.IndexOf("Haldor", StringComparison.OrdinalIgnoreCase) >= 0) return true;
-            if (tn.IndexOf("Trader", StringComparison.OrdinalIgnoreCase) >= 0 &&
-                tn.IndexOf("Hildir", StringComparison.OrdinalIgnoreCase) < 0 &&
-                tn.IndexOf("BogWitch", StringComparison.OrdinalIgnoreCase) < 0)
+            if (traderName.IndexOf("Haldor", StringComparison.OrdinalIgnoreCase) >= 0) return true;
+            if (traderName.IndexOf("Trader", StringComparison.OrdinalIgnoreCase) >= 0 &&
+                traderName.IndexOf("Hildir", StringComparison.OrdinalIgnoreCase) < 0 &&
+                traderName.IndexOf("BogWitch", StringComparison.OrdinalIgnoreCase) < 0)
                 return true;
             return false;
         }
