@@ -310,8 +310,7 @@ namespace Meltemex.EtchedRunes
                         // Legendary info is optional; it supplies a display-name override and
                         // tells whether the legendary belongs to a set. The value of the first
                         // quoted Name key found anywhere in the info becomes the override.
-                        object infoObj = getLegendaryInfoJson.Invoke(null, new object[] { legendaryId });
-                        string infoJson = infoObj as string;
+                        string infoJson = getLegendaryInfoJson.Invoke(null, new object[] { legendaryId }) as string;
                         if (!string.IsNullOrEmpty(infoJson))
                         {
                             Logger.LogInfo("LegendaryInfoJson: " + infoJson);
@@ -431,10 +430,9 @@ namespace Meltemex.EtchedRunes
             }
 
             // Log MagicItem properties for diagnostics
-            Type actualType = magicObj.GetType();
             // Logs every public property with its type, so the log shows which member names exist
             // for the setters below.
-            PropertyInfo[] props = actualType.GetProperties(BindingFlags.Public | BindingFlags.Instance);
+            PropertyInfo[] props = magicObj.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance);
             for (int i = 0; i < props.Length; i++)
             {
                 Logger.LogInfo("MagicItem prop: " + props[i].Name + " : " + props[i].PropertyType.Name);

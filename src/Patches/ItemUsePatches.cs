@@ -97,7 +97,7 @@ namespace Meltemex.EtchedRunes.Patches
         private static void Say(Humanoid humanoid, string text)
         {
             if (humanoid == null || string.IsNullOrEmpty(text)) return;
-            ((Character)humanoid).Message(MessageHud.MessageType.Center, text);
+            humanoid.Message(MessageHud.MessageType.Center, text);
         }
     }
 }

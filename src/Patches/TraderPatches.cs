@@ -113,8 +113,7 @@ namespace Meltemex.EtchedRunes.Patches
                     System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
                 if (cloneMethod != null)
                 {
-                    object cloned = cloneMethod.Invoke(template, null);
-                    trade = cloned as Trader.TradeItem;
+                    trade = cloneMethod.Invoke(template, null) as Trader.TradeItem;
                 }
                 else
                 {
