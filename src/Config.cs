@@ -49,7 +49,7 @@ namespace Meltemex.EtchedRunes
     {
         public string Key;
         /// <summary>
-        /// Always "Meltemex_LegRune_" followed by the Key in the shown definitions, e.g.
+        /// Always "Meltemex_LegRune_" followed by the Key in every definition, e.g.
         /// Meltemex_LegRune_Thor_Maul.
         /// </summary>
         public string PrefabName;
@@ -95,7 +95,7 @@ namespace Meltemex.EtchedRunes
         public static ConfigEntry<bool> SellSetRunesAtHaldor;
         /// <summary>
         /// The list references are readonly, but their contents are not: entries are appended in
-        /// declaration order, and nothing shown removes them.
+        /// declaration order, and nothing removes them.
         /// </summary>
         public static readonly List<RichesItemConfig> RichesItems = new List<RichesItemConfig>();
         public static readonly List<LegendaryRuneDef> LegendaryRunes = new List<LegendaryRuneDef>();
